@@ -63,36 +63,54 @@ namespace StructuredUtil
             // char* parameters the native side takes.
             IntPtr lpRootPath = Marshal.StringToHGlobalUni(lpszRootPath);
             IntPtr lpFilePath = Marshal.StringToHGlobalUni(lpszFilePath);
-            // The native call reads the two buffers, so they are freed only after it returns. If
-            // it throws, the buffers are not freed.
-            int result = Module1.zl(this.m_lpclsStructuredStorageManager, (char*)(void*)lpRootPath, (char*)(void*)lpFilePath);
-            Marshal.FreeHGlobal(lpRootPath);
-            Marshal.FreeHGlobal(lpFilePath);
-            return result;
+            // The native call reads the two buffers, so they are freed only after it returns, in a
+            // finally, so that they are freed when it throws too.
+            try
+            {
+                int result = Module1.zl(this.m_lpclsStructuredStorageManager, (char*)(void*)lpRootPath, (char*)(void*)lpFilePath);
+                return result;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(lpRootPath);
+                Marshal.FreeHGlobal(lpFilePath);
+            }
         }
         public unsafe int Rename([In] string lpszRootPath, [In] string lpszOldFilePath, [In] string lpszNewFileName)
         {
             IntPtr lpRootPath = Marshal.StringToHGlobalUni(lpszRootPath);
             IntPtr lpOldFilePath = Marshal.StringToHGlobalUni(lpszOldFilePath);
             IntPtr lpNewFileName = Marshal.StringToHGlobalUni(lpszNewFileName);
-            // The result is the native code unchanged; this wrapper neither checks nor converts
-            // it.
-            int result = Module1.zm(this.m_lpclsStructuredStorageManager, (char*)(void*)lpRootPath, (char*)(void*)lpOldFilePath, (char*)(void*)lpNewFileName);
-            Marshal.FreeHGlobal(lpRootPath);
-            Marshal.FreeHGlobal(lpOldFilePath);
-            Marshal.FreeHGlobal(lpNewFileName);
-            return result;
+            try
+            {
+                // The result is the native code unchanged; this wrapper neither checks nor converts
+                // it.
+                int result = Module1.zm(this.m_lpclsStructuredStorageManager, (char*)(void*)lpRootPath, (char*)(void*)lpOldFilePath, (char*)(void*)lpNewFileName);
+                return result;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(lpRootPath);
+                Marshal.FreeHGlobal(lpOldFilePath);
+                Marshal.FreeHGlobal(lpNewFileName);
+            }
         }
         public unsafe int CopyTo(string lpszSrcRootPath, string lpszDestRootPath)
         {
             IntPtr lpSrcRootPath = Marshal.StringToHGlobalUni(lpszSrcRootPath);
             IntPtr lpDestRootPath = Marshal.StringToHGlobalUni(lpszDestRootPath);
-            // Source and destination are whole storage roots; the result code is passed back as
-            // returned.
-            int result = Module1.zo(this.m_lpclsStructuredStorageManager, (char*)(void*)lpSrcRootPath, (char*)(void*)lpDestRootPath);
-            Marshal.FreeHGlobal(lpSrcRootPath);
-            Marshal.FreeHGlobal(lpDestRootPath);
-            return result;
+            try
+            {
+                // Source and destination are whole storage roots; the result code is passed back as
+                // returned.
+                int result = Module1.zo(this.m_lpclsStructuredStorageManager, (char*)(void*)lpSrcRootPath, (char*)(void*)lpDestRootPath);
+                return result;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(lpSrcRootPath);
+                Marshal.FreeHGlobal(lpDestRootPath);
+            }
         }
         public void Dispose()
         {
