@@ -52,7 +52,7 @@ namespace StructuredUtil
                 // only when construction threw; on success the manager owns it.
                 if (!bConstructed)
                 {
-                    Module1.delete((void*)lpclsAllocated);
+                    Module1.delete(lpclsAllocated);
                 }
             }
             this.m_lpclsStructuredStorageManager = lpclsManager;
@@ -67,7 +67,7 @@ namespace StructuredUtil
             // finally, so that they are freed when it throws too.
             try
             {
-                int result = Module1.zl(this.m_lpclsStructuredStorageManager, (char*)(void*)lpRootPath, (char*)(void*)lpFilePath);
+                int result = Module1.zl(this.m_lpclsStructuredStorageManager, (char*)lpRootPath, (char*)lpFilePath);
                 return result;
             }
             finally
@@ -85,7 +85,7 @@ namespace StructuredUtil
             {
                 // The result is the native code unchanged; this wrapper neither checks nor converts
                 // it.
-                int result = Module1.zm(this.m_lpclsStructuredStorageManager, (char*)(void*)lpRootPath, (char*)(void*)lpOldFilePath, (char*)(void*)lpNewFileName);
+                int result = Module1.zm(this.m_lpclsStructuredStorageManager, (char*)lpRootPath, (char*)lpOldFilePath, (char*)lpNewFileName);
                 return result;
             }
             finally
@@ -103,7 +103,7 @@ namespace StructuredUtil
             {
                 // Source and destination are whole storage roots; the result code is passed back as
                 // returned.
-                int result = Module1.zo(this.m_lpclsStructuredStorageManager, (char*)(void*)lpSrcRootPath, (char*)(void*)lpDestRootPath);
+                int result = Module1.zo(this.m_lpclsStructuredStorageManager, (char*)lpSrcRootPath, (char*)lpDestRootPath);
                 return result;
             }
             finally
