@@ -39,11 +39,10 @@ namespace StructuredUtil
             // The native constructor runs only on a non-null allocation, so a failed allocation
             // leaves the manager pointer null rather than throwing here.
             CStructuredStorageManager* lpclsAllocated = (CStructuredStorageManager*)Module1.@new(1u);
-            CStructuredStorageManager* lpclsManager;
             bool bConstructed = false;
             try
             {
-                lpclsManager = lpclsAllocated != null ? Module1.zh(lpclsAllocated) : null;
+                this.m_lpclsStructuredStorageManager = lpclsAllocated != null ? Module1.zh(lpclsAllocated) : null;
                 bConstructed = true;
             }
             finally
@@ -55,7 +54,6 @@ namespace StructuredUtil
                     Module1.delete(lpclsAllocated);
                 }
             }
-            this.m_lpclsStructuredStorageManager = lpclsManager;
         }
         public unsafe int Remove([In] string lpszRootPath, [In] string lpszFilePath)
         {
@@ -67,8 +65,7 @@ namespace StructuredUtil
             // finally, so that they are freed when it throws too.
             try
             {
-                int result = Module1.zl(this.m_lpclsStructuredStorageManager, (char*)lpRootPath, (char*)lpFilePath);
-                return result;
+                return Module1.zl(this.m_lpclsStructuredStorageManager, (char*)lpRootPath, (char*)lpFilePath);
             }
             finally
             {
@@ -85,8 +82,7 @@ namespace StructuredUtil
             {
                 // The result is the native code unchanged; this wrapper neither checks nor converts
                 // it.
-                int result = Module1.zm(this.m_lpclsStructuredStorageManager, (char*)lpRootPath, (char*)lpOldFilePath, (char*)lpNewFileName);
-                return result;
+                return Module1.zm(this.m_lpclsStructuredStorageManager, (char*)lpRootPath, (char*)lpOldFilePath, (char*)lpNewFileName);
             }
             finally
             {
@@ -103,8 +99,7 @@ namespace StructuredUtil
             {
                 // Source and destination are whole storage roots; the result code is passed back as
                 // returned.
-                int result = Module1.zo(this.m_lpclsStructuredStorageManager, (char*)lpSrcRootPath, (char*)lpDestRootPath);
-                return result;
+                return Module1.zo(this.m_lpclsStructuredStorageManager, (char*)lpSrcRootPath, (char*)lpDestRootPath);
             }
             finally
             {
